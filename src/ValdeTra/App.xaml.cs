@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace ValdeTra;
+
+public partial class App : Application
+{
+}
